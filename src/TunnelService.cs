@@ -223,8 +223,8 @@ namespace Lannovio.Windows {
 				}
 				var running=IsRunning();long handshake=0,rx=0,tx=0;
 				if(running){
-					foreach(var line in (await ProcessRun.Run(Paths.Wg,"show LannovioClient latest-handshakes",null,5000)).Split('\n')){var item=line.Trim().Split('\t');long value;if(item.Length==2&&long.TryParse(item[1],out value))handshake=Math.Max(handshake,value);}
-					foreach(var line in (await ProcessRun.Run(Paths.Wg,"show LannovioClient transfer",null,5000)).Split('\n')){var item=line.Trim().Split('\t');long r,t;if(item.Length==3&&long.TryParse(item[1],out r)&&long.TryParse(item[2],out t)){rx+=r;tx+=t;}}
+					foreach(var line in (await ProcessRun.Run(Paths.Wg,"show "+Tunnel+" latest-handshakes",null,5000)).Split('\n')){var item=line.Trim().Split('\t');long value;if(item.Length==2&&long.TryParse(item[1],out value))handshake=Math.Max(handshake,value);}
+					foreach(var line in (await ProcessRun.Run(Paths.Wg,"show "+Tunnel+" transfer",null,5000)).Split('\n')){var item=line.Trim().Split('\t');long r,t;if(item.Length==3&&long.TryParse(item[1],out r)&&long.TryParse(item[2],out t)){rx+=r;tx+=t;}}
 				}
 				// Verified needs a handshake no older than 3 s before start and less than 180 s
 				// old. For example, started=1000 with a handshake at 998 and now=1100 passes, but
@@ -267,7 +267,7 @@ namespace Lannovio.Windows {
 			// InvalidOperationException here means the tunnel service is not installed, which
 			// counts as already stopped.
 			try{using(var service=new ServiceController(TunnelServiceName)){if(service.Status!=ServiceControllerStatus.Stopped){service.Stop();await Task.Run(()=>service.WaitForStatus(ServiceControllerStatus.Stopped,TimeSpan.FromSeconds(10)));}}}catch(InvalidOperationException){}
-			if(File.Exists(Path.Combine(Paths.WireGuard,"wireguard.exe"))){try{await ProcessRun.Run(Path.Combine(Paths.WireGuard,"wireguard.exe"),"/uninstalltunnelservice LannovioClient",null,10000);}catch{}}
+			if(File.Exists(Path.Combine(Paths.WireGuard,"wireguard.exe"))){try{await ProcessRun.Run(Path.Combine(Paths.WireGuard,"wireguard.exe"),"/uninstalltunnelservice "+Tunnel,null,10000);}catch{}}
 			if(IsRunning())throw new InvalidOperationException("The Windows tunnel has not stopped");
 			// Files and ownership are only cleared after the tunnel is confirmed stopped. If the
 			// stop check throws, the state is kept.
