@@ -161,7 +161,7 @@ namespace Lannovio.Windows {
 			// Each DNS entry is validated on its own, and one to three entries are allowed.
 			var dns=Json.Str(p,"dns","").Split(',').Select(x=>Ip(x.Trim())).ToArray();
 			if(dns.Length<1||dns.Length>3)throw new InvalidOperationException("Invalid DNS");
-			return "[Interface]\nPrivateKey = "+Key(p,"privateKey")+"\nAddress = "+Ip(address[0])+"/32\nDNS = "+string.Join(", ",dns)+"\nMTU = "+mtu.ToString()+"\n\n[Peer]\nPublicKey = "+Key(p,"publicKey")+"\nEndpoint = "+Ip(endpoint[0])+":"+port.ToString()+"\nAllowedIPs = 0.0.0.0/0, ::/0\nPersistentKeepalive = 25\n";
+			return "[Interface]\nPrivateKey = "+Key(p,"privateKey")+"\nAddress = "+Ip(address[0])+"/32\nDNS = "+string.Join(", ",dns)+"\nMTU = "+mtu+"\n\n[Peer]\nPublicKey = "+Key(p,"publicKey")+"\nEndpoint = "+Ip(endpoint[0])+":"+port+"\nAllowedIPs = 0.0.0.0/0, ::/0\nPersistentKeepalive = 25\n";
 		}
 		async Task<Dictionary<string,object>> Command(string sid,int session,string command,Dictionary<string,object> p) {
 			if(command=="capabilities")return new Dictionary<string,object>{{"ok",true},{"wireguard",File.Exists(Paths.Wg)},{"openvpn",File.Exists(OpenVpn)},{"active",IsRunning()},{"owned",owner==sid},{"version","1.0.0-preview.4"}};
@@ -248,7 +248,7 @@ namespace Lannovio.Windows {
 			// Uses forward slashes so the quoted paths survive OpenVPN's parsing of backslash
 			// escapes.
 			Func<string,string> path=name=>"\""+Path.Combine(dir,name).Replace('\\','/')+"\"";
-			return "client\ndev tun\ndisable-dco\nproto "+(method=="openvpn-tcp"?"tcp-client":"udp")+"\nremote "+Json.Str(p,"host","")+" "+port.ToString()+"\nnobind\npersist-key\nremote-cert-tls server\nverify-x509-name lannovio-"+Json.Str(p,"serverId","")+" name\ntls-version-min 1.2\nauth-user-pass "+path("credentials.txt")+"\nauth-nocache\ndata-ciphers AES-256-GCM:AES-128-GCM:CHACHA20-POLY1305\nallow-compression no\nifconfig-ipv6 fd15:53b6:dead::2/64 fd15:53b6:dead::1\nredirect-gateway ipv6\nblock-ipv6\nblock-outside-dns\nredirect-gateway def1\nconnect-retry-max 2\nstatus "+path("openvpn.status")+" 1\nlog "+path("openvpn.log")+"\nverb 3\n<ca>\n"+ca.Trim()+"\n</ca>\n";
+			return "client\ndev tun\ndisable-dco\nproto "+(method=="openvpn-tcp"?"tcp-client":"udp")+"\nremote "+Json.Str(p,"host","")+" "+port+"\nnobind\npersist-key\nremote-cert-tls server\nverify-x509-name lannovio-"+Json.Str(p,"serverId","")+" name\ntls-version-min 1.2\nauth-user-pass "+path("credentials.txt")+"\nauth-nocache\ndata-ciphers AES-256-GCM:AES-128-GCM:CHACHA20-POLY1305\nallow-compression no\nifconfig-ipv6 fd15:53b6:dead::2/64 fd15:53b6:dead::1\nredirect-gateway ipv6\nblock-ipv6\nblock-outside-dns\nredirect-gateway def1\nconnect-retry-max 2\nstatus "+path("openvpn.status")+" 1\nlog "+path("openvpn.log")+"\nverb 3\n<ca>\n"+ca.Trim()+"\n</ca>\n";
 		}
 		bool IsRunning() { if(openvpn!=null&&!openvpn.HasExited)return true; try{using(var service=new ServiceController(TunnelServiceName))return service.Status==ServiceControllerStatus.Running;}catch{return false;} }
 		async Task StopTunnel() {
