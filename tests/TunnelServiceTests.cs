@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Lannovio.Windows;
 using Xunit;
 
 namespace Lannovio.Windows.Tests {
